@@ -1,0 +1,828 @@
+using Obrimex.Opc.Common;
+using Obrimex.Opc.Da;
+using Newtonsoft.Json.Linq;
+using System;
+using System.Collections.Generic;
+using System.Net.Sockets;
+using Newtonsoft.Json;
+using WebSocketSharp.Server;
+using WebSocketSharp;
+
+namespace GardeRen
+{
+    internal class DaClientApp
+    {
+        public DaClientApp()
+        {
+        }
+
+        public async void ProcessStop()
+        {
+            System.Console.WriteLine("Exit!");
+        }
+
+        public string SerializeValue(DaClient client, string name, string url)
+        {
+            string type = client.DataTypeDictionaryByUrl[url][name];
+            string val = DaCacheManager.GetCacheValue(url, name);
+            var serializedObject = "\"" + val + "\"";
+
+            switch (type)
+            {
+                case "Byte":
+                case "Int64":
+                case "Int16":
+                case "Double":
+                case "Single":
+                case "Boolean":
+                case "SByte":
+                case "Int32":
+                    serializedObject = val;
+                    break;
+            }
+
+            return serializedObject;
+        }
+        public string HandleCommand(string data)
+        {
+            dynamic cmd = JObject.Parse(data);
+
+            if (cmd.task == "Stop")
+            {
+                JObject res = new JObject();
+
+                res["verb"] = cmd.verb;
+                res["task"] = cmd.task;
+                res["taskID"] = cmd.taskID;
+                res["error"] = "";
+                res["response"] = cmd.messageID + 1;
+
+                ProcessStop();
+
+                return res.ToString(Formatting.None);
+            }
+
+            if (!cmd.verb.ContainsKey(cmd.task))
+            {
+                JObject res = new JObject();
+
+                res["error"] = "No such Task " + cmd.task;
+
+                return res.ToString(Formatting.None);
+            }
+
+            switch (cmd.verb[cmd.task].ToString())
+            {
+                case "CREATE":
+                    return create(cmd);
+                case "INFO":
+                    return info(cmd);
+                case "READ":
+                    return read(cmd);
+                case "WRITE":
+                    return write(cmd);
+                case "BROWSE":
+                    return browse(cmd);
+                case "CREATE-ITEM":
+                    return create_item(cmd);
+                case "READ-ITEM":
+                    return read_item(cmd);
+                case "WRITE-ITEM":
+                    return write_item(cmd);
+                case "MONITOR-ITEM":
+                    return monitor_item(cmd);
+                case "UNMONITOR-ITEM":
+                    return unmonitor_item(cmd);
+                case "DESTROY":
+                    return destroy(cmd);
+                case "DISCOVER":
+                    return discover(cmd);
+                case "CONNECT":
+                    return connect(cmd);
+                case "DISCONNECT":
+                    return disconnect(cmd);
+                case "Append":
+                    return append(cmd);
+                default:
+                    JObject res = new JObject();
+
+                    res["error"] = "No such Verb " + cmd.verb[cmd.task].ToString();
+
+                    return res.ToString(Formatting.None);
+            }
+        }
+
+        private bool is_connected(string url_txt)
+        {
+            // 判断地址是否BeClient
+            if (!Opc.Ua.Configuration.ApplicationInstance.MessageContext.Factory.TransportChannels.ContainsKey(url_txt))
+                return false;
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+
+                return true;
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            return client.IsConnected;
+        }
+
+        private string connect(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            if (!is_connected(url_txt))
+            {
+                DaClient client;
+
+                // 判断地址是否使用过DaClient
+                if (!DaCacheManager.ContainsCacheClient(url_txt))
+                {
+                    client = new DaClient(new Uri(url_txt));
+
+                    client.Connect();
+
+                    DaCacheManager.AddCacheClient(url_txt, client);
+
+                    return "";
+                }
+
+                client = DaCacheManager.GetCacheClient(url_txt);
+
+                client.ConnectIfNot();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+
+                return "";
+            }
+
+            res["error"] = url_txt + " had been connected!";
+
+            return res.ToString(Formatting.None);
+        }
+
+        private string disconnect(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                return "";
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            if (!is_connected(url_txt))
+            {
+                res["error"] = url_txt + " had been disconnected!";
+
+                return res.ToString(Formatting.None);
+            }
+
+            client.Disconnect();
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return "";
+        }
+
+        private string append(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            string items_name = cmd.dataItems.item.name.ToString();
+
+            items_name = items_name.Replace("\\", ".");
+
+            var tagMonitor = client.GetTagMonitor(items_name, (monitorEvent, unsubscribe) =>
+                {
+                    if (monitorEvent.Quality == Quality.Bad)
+                    {
+                        monitorEvent.Value = "";
+                        monitorEvent.type = "Unknown";
+                    }
+                    else
+                    {
+                        monitorEvent.type = client.ConvertDataType(monitorEvent.Value.GetType().Name);
+                    }
+
+                    DaCacheManager.AddCache(url_txt, items_name, monitorEvent);
+                });
+
+            tagMonitor.Start(100);
+
+            return "";
+        }
+
+        private string create(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return "";
+        }
+
+        private string info(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            var result1 = client.GetServerInfo();
+
+            JObject result2 = JObject.FromObject(result1);
+
+            res["result"] = result2;
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return res.ToString(Formatting.None);
+        }
+
+        private string read(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            var result1 = client.GetOpcFolder("");
+
+            // 获取树叶
+            List<String> results = new List<String>();
+
+            get_tree_leaf(result1, ref results);
+
+            // 读取 树叶的 value、type、quality
+            List<OpcReadNode1> nodes = new List<OpcReadNode1>();
+
+            foreach (var i in results)
+            {
+                client.ClearCacheClient();
+
+                var val = client.StringRead(i);
+                OpcReadNode1 tmp = new OpcReadNode1();
+
+                tmp.name = i;
+                tmp.timestamp = val.Item3;
+                tmp.quality = val.Item4;
+                tmp.value = val.Item1;
+                tmp.type = client.ConvertDataType(val.Item5);
+
+                nodes.Add(tmp);
+            }
+
+            JObject res1 = new JObject();
+            JArray res2 = new JArray();
+
+            foreach (var i in nodes)
+            {
+                JObject res4 = new JObject();
+
+                res4["name"] = i.name;
+
+                res4["value"] = i.value;
+                res4["quality"] = i.quality;
+                res4["timestamp"] = i.timestamp;
+                res4["type"] = i.type;
+                res2.Add(res4);
+            }
+            res1["nodes"] = res2;
+
+            res["result"] = res1;
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return res.ToString(Formatting.None);
+        }
+
+        private string write(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            string name = cmd.dataItems.args.name;
+            string value = cmd.dataItems.args.value;
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            name = name.Replace("\\", ".");
+
+            Result<Opc.Ua.StatusCode> result = client.Write(name, value);
+
+            if (result.Code == Opc.Ua.StatusCodes.Good)
+            {
+                res["result"] = "";
+                res["error"] = "";
+            }
+            else
+            {
+                res["error"] = Opc.Ua.StatusCodes.GetDescription(result.Code);
+            }
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return res.ToString(Formatting.None);
+        }
+
+        private string browse(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+                client.Connect();
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            var root = client.GetServerNamespace();
+
+            client.ClearCacheClient();
+            var root3 = client.GetOpcTag("", true);
+
+            client.ClearCacheClient();
+            var root1 = client.GetOpcFolder("", true);
+
+            client.ClearCacheClient();
+            var root2 = client.GetOpcFolder("", false);
+
+            foreach (var i in root3)
+            {
+                var node = i;
+                string item = root.GetQualifiedName(ref node).ToString();
+
+                item = item.Replace(".", "\\");
+
+                if (item[0] != '\\')
+                {
+                    item = '\\' + item;
+                }
+
+                root2.Add(item);
+            }
+
+            JObject res1 = new JObject();
+            JArray res2 = new JArray();
+
+            foreach (var i in root1)
+            {
+                var node = i;
+                string item = root.GetQualifiedName(ref node).ToString();
+
+                item = item.Replace(".", "\\");
+
+                if (item[0] != '\\')
+                {
+                    item = '\\' + item;
+                }
+
+                if (root2.IndexOf(item) < 0)
+                {
+                    JObject res4 = new JObject();
+
+                    res4["value"] = item;
+                    res4["leaf"] = false;
+                    res4["type"] = "";
+                    res2.Add(res4);
+                }
+            }
+
+            foreach (var i in root2)
+            {
+                JObject res4 = new JObject();
+
+                res4["value"] = i;
+                res4["leaf"] = true;
+                res4["type"] = "";
+                res2.Add(res4);
+            }
+            res1["nodes"] = res2;
+
+            res["result"] = res1;
+            res["error"] = "";
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return res.ToString(Formatting.None);
+        }
+
+        private string create_item(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            int n = cmd.dataItems.items.Count;
+
+            for (int i = 0; i < n; i++)
+            {
+                string property = cmd.dataItems.items[i];
+
+                var prop = client.GetProperties(property);
+
+                foreach (var j in prop)
+                {
+                    if (j.PropertyId.ToString() == "5018")
+                    {
+                        if (!client.DataTypeDictionaryByUrl.ContainsKey(url_txt))
+                        {
+                            client.DataTypeDictionaryByUrl[url_txt] = new Dictionary<string, string>();
+                        }
+
+                        var val = j.Data.ToString();
+                        client.DataTypeDictionaryByUrl[url_txt][property] = client.ConvertDataType(val);
+                    }
+                }
+            }
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return "";
+        }
+
+        private string write_item(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            string name = cmd.dataItems.name;
+            string values = cmd.dataItems.value;
+
+            switch (values)
+            {
+                case "true":
+                    values = "1";
+                    break;
+                case "false":
+                    values = "0";
+                    break;
+            }
+
+            Result<Opc.Ua.StatusCode> result = client.Write(name, values);
+
+            if (result.Code == Opc.Ua.StatusCodes.Good)
+            {
+                res["result"] = "";
+                res["error"] = "";
+            }
+            else
+            {
+                res["error"] = Opc.Ua.StatusCodes.GetDescription(result.Code);
+            }
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return res.ToString(Formatting.None);
+        }
+
+        private string read_item(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            JObject res = new JObject();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            int n = cmd.dataItems.items.Count;
+
+            JObject res1 = new JObject();
+            JArray res2 = new JArray();
+
+            for (int i = 0; i < n;i++)
+            {
+                JObject res4 = new JObject();
+
+                string item_name = cmd.dataItems.items[i];
+                var val = DaCacheManager.GetCache(url_txt, item_name);
+
+                // 如果不能减少map读取时间，可以屏蔽这段加快速度
+                if (!DaCacheManager.ContainsCache(url_txt, item_name))
+                {
+                    val.Quality = Quality.Good;
+                    val.type = client.DataTypeDictionaryByUrl[url_txt][item_name];
+                    if (!client.IsCachedValueTypeHeteromerous[url_txt][item_name])
+                    {
+                        val.Value = DaCacheManager.GetCacheValue(url_txt, item_name);
+                    }
+                    else
+                    {
+                        val.Value = DaCacheManager.GetCacheValue(url_txt, item_name);
+                    }
+                }
+
+                res4["name"] = item_name;
+
+                res4["value"] = val.Value;
+                res4["quality"] = val.Quality.ToString();
+                res4["timestamp"] = val.Timestamp.ToString("yyyy/MM/dd HH:mm:ss.fff");
+                res4["type"] = val.type;
+
+                res2.Add(res4);
+            }
+            res1["nodes"] = res2;
+
+            res["result"] = res1;
+            res["error"] = "";
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return res.ToString(Formatting.None);
+        }
+
+        private string monitor_item(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            int n = cmd.dataItems.items.Count;
+            for (int i = 0; i < n; i++)
+            {
+                string items_name = cmd.dataItems.items[i];
+                string item_name = items_name.Replace("\\", ".");
+
+                var tagMonitor = client.GetTagMonitor(item_name, (monitorEvent, unsubscribe) => {
+                    if (monitorEvent.Quality == Quality.Bad)
+                    {
+                        monitorEvent.Value = "";
+                        monitorEvent.type = "Unknown";
+                    }
+                    else
+                    {
+                        monitorEvent.type = client.ConvertDataType(monitorEvent.Value.GetType().Name);
+                    }
+
+                    DaCacheManager.AddCache(url_txt, items_name, monitorEvent);
+                });
+                tagMonitor.Start(100);
+            }
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return "";
+        }
+
+        private string unmonitor_item(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            DaClient client;
+
+            // 判断地址是否使用过DaClient
+            if (!DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                client = new DaClient(new Uri(url_txt));
+
+                client.Connect();
+
+                DaCacheManager.AddCacheClient(url_txt, client);
+            }
+
+            client = DaCacheManager.GetCacheClient(url_txt);
+
+            client.ConnectIfNot();
+
+            if (DaCacheManager.ContainsTagMonitor(url_txt))
+            {
+                var tagMonitor = DaCacheManager.GetTagMonitor(url_txt);
+                tagMonitor.Stop();
+                tagMonitor.Dispose();
+                DaCacheManager.RemoveTagMonitor(url_txt);
+            }
+
+            DaCacheManager.AddCacheClient(url_txt, client);
+
+            return "";
+        }
+
+        private string destroy(dynamic cmd)
+        {
+            string url_txt = cmd.dataItems.args.url.ToString();
+
+            if (DaCacheManager.ContainsCacheClient(url_txt))
+            {
+                DaCacheManager.RemoveCacheClient(url_txt);
+            }
+
+            return "";
+        }
+
+        private string discover(dynamic cmd)
+        {
+            JObject res = new JObject();
+
+            DaDicover dicoverer = new DaDicover();
+
+            List<DaDicover.ServerInfo> results = dicoverer.FindServers();
+
+            JArray res2 = new JArray();
+
+            foreach (var i in results)
+            {
+                JObject res1 = new JObject();
+                JObject res4 = new JObject();
+                for (var j = 0; j < i.DiscoveryUrls.Count; j++)
+                {
+                    res4["DiscoveryUrls"] = i.DiscoveryUrls[j];
+                    res1["ApplicationUri"] = i.ApplicationUri;
+                    res1["ApplicationType"] = i.ApplicationType.ToString();
+                    List<string> policyUris = new List<string>();
+                    for(var k = 0;k< i.SecurityPolicyUris.Count;k++)
+                        policyUris.Add(i.SecurityPolicyUris[k]);
+                    res1["SecurityPolicyUris"] = JArray.FromObject(policyUris);
+                    res1["DiscoveryUrls"] = res4;
+                    res2.Add(res1);
+                }
+            }
+
+            res["results"] = res2;
+            res["error"] = "";
+
+            return res.ToString(Formatting.None);
+        }
+
+        private void get_tree_leaf(DaFolder tags, ref List<string> ret)
+        {
+            foreach (var tag in tags.Tags)
+            {
+                ret.Add("\\" + tag.Replace('.', '\\'));
+            }
+
+            // 遍历当前节点下的拥有的目标类型
+            foreach (var item in tags.Folders)
+            {
+                get_tree_leaf(item, ref ret);
+            }
+        }
+    }
+
+}
