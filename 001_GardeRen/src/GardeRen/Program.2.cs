@@ -63,14 +63,14 @@ namespace GardeRen
                 return res.ToString(Formatting.None);
             }
 
-            if (!cmd.verb.ContainsKey(cmd.task))
+            if (!cmd.verb.ContainsKey(cmd.task.ToString()))
             {
                 JObject res = new JObject();
 
                 return res.ToString(Formatting.None);
             }
 
-            switch (cmd.verb[cmd.task].ToString())
+            switch (cmd.verb[cmd.task.ToString()].ToString())
             {
                 case "CREATE":
                     return create(cmd);
@@ -650,10 +650,10 @@ namespace GardeRen
 
                 result[item_name] = res3.Item3;
 
-                DaCacheManager.AddCache(url_txt, items_name, client.HDaReadVQT(item_name));
+                HDaCacheManager.AddCache(url_txt, items_name, client.HDaReadVQT(item_name));
             }
 
-            DaCacheManager.AddCacheClient(url_txt, client);
+            HDaCacheManager.AddCacheClient(url_txt, client);
 
             var jsonStr = JsonConvert.SerializeObject(result);
 

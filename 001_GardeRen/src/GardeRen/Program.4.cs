@@ -10,12 +10,8 @@ using WebSocketSharp;
 
 namespace GardeRen
 {
-    internal class DaClientApp
+    internal partial class DaClientApp
     {
-        public DaClientApp()
-        {
-        }
-
         public async void ProcessStop()
         {
             System.Console.WriteLine("Exit!");
@@ -62,7 +58,7 @@ namespace GardeRen
                 return res.ToString(Formatting.None);
             }
 
-            if (!cmd.verb.ContainsKey(cmd.task))
+            if (!cmd.verb.ContainsKey(cmd.task.ToString()))
             {
                 JObject res = new JObject();
 
@@ -71,7 +67,7 @@ namespace GardeRen
                 return res.ToString(Formatting.None);
             }
 
-            switch (cmd.verb[cmd.task].ToString())
+            switch (cmd.verb[cmd.task.ToString()].ToString())
             {
                 case "CREATE":
                     return create(cmd);
@@ -106,7 +102,7 @@ namespace GardeRen
                 default:
                     JObject res = new JObject();
 
-                    res["error"] = "No such Verb " + cmd.verb[cmd.task].ToString();
+                    res["error"] = "No such Verb " + cmd.verb[cmd.task.ToString()].ToString();
 
                     return res.ToString(Formatting.None);
             }

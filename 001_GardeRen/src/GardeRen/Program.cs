@@ -4,7 +4,6 @@ using Opc.Hda;
 using System;
 using System.Data;
 using Opc.Ua;
-using Opc.Ua.Client;
 using Opc.Ua.Configuration;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -13,11 +12,11 @@ using System.Net.Sockets;
 
 namespace GardeRen
 {
-    class HDaClientApp
+    class HDaHelperApp
     {
         private Opc.Hda.Server _server;
 
-        public HDaClientApp() { }
+        public HDaHelperApp() { }
 
         public string CurrentTime()
         {
@@ -253,5 +252,22 @@ namespace GardeRen
         }
 
 
+    }
+
+    class Program
+    {
+        // 没有参数：服务模式（12000 端口 OPC-DA，13000 端口 OPC-HDA）；一个参数：连到控制服务器的 ws:// 地址
+        static void Main(string[] args)
+        {
+            if (args.Length == 0)
+            {
+                new SP_Server().Run(null);
+                return;
+            }
+
+            // SP_Client.Run 在第一个 await 处就返回，所以这里让进程一直活着
+            new SP_Client().Run(args[0]);
+            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
+        }
     }
 }

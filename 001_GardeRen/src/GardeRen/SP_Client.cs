@@ -7,7 +7,6 @@ using System.Text;
 using System.IO;
 using Newtonsoft.Json;
 using Opc.Ua;
-using Opc.Ua.Client;
 using Opc.Ua.Configuration;
 
 namespace GardeRen

@@ -1,7 +1,5 @@
 using System.Net.WebSockets;
 using Newtonsoft.Json;
-using Syrizo.Helpers;
-using Syrizo.Channel;
 using WebSocketSharp;
 
 namespace GardeRen
