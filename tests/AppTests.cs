@@ -74,7 +74,9 @@ public class AppTests
         Assert.Equal("success_hda", (string)JObject.Parse(app.HandleCommand("{\"cmd\":\"info\",\"id\":\"1\"}"))["result"]);
         Assert.Equal("success", (string)JObject.Parse(app.HandleCommand("{\"cmd\":\"try_connect_server\",\"id\":\"1\",\"ip\":\"localhost\",\"server\":\"Matrikon.OPC.Simulation\"}"))["result"]);
         Assert.Equal("failed", (string)JObject.Parse(app.HandleCommand("{\"cmd\":\"try_connect_server\",\"id\":\"1\",\"ip\":\"plant-pc\",\"server\":\"Matrikon.OPC.Simulation\"}"))["result"]);
-        Assert.Contains("TimeStamp\tValue\tQuality", Printed(app.test1));
+        string printed = Printed(app.test1);
+        Assert.Contains("TimeStamp\tValue\tQuality", printed);
+        Assert.Contains(" 7 Good", printed);
     }
 
     [Fact]
