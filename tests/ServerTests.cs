@@ -50,7 +50,8 @@ public class ServerTests
             WebSocketReceiveResult result;
             do
             {
-                result = socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), CancellationToken.None).Result;
+                // a command that throws on the server gets no reply
+                result = socket.ReceiveAsync(new ArraySegment<byte>(buffer, count, buffer.Length - count), new CancellationTokenSource(10000).Token).Result;
                 count += result.Count;
             }
             while (!result.EndOfMessage);
