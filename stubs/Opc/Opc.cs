@@ -258,12 +258,15 @@ namespace Opc.Da
 
         public ItemValue Read(string itemId)
         {
-            if (Find(itemId) == null)
+            Item item = Find(itemId);
+            if (item == null)
             {
                 return new ItemValue { Status = Missing };
             }
-            List<ItemValue> history = History(itemId);
-            return history[history.Count - 1];
+            lock (item.History)
+            {
+                return item.History[item.History.Count - 1];
+            }
         }
 
         public Ua.StatusCode Write(string itemId, string value)
