@@ -103,12 +103,13 @@ public class AppTests
 
         client.DataTypeDictionaryByUrl[Da] = new Dictionary<string, string> { ["a"] = "Int32", ["b"] = "String" };
         DaCacheManager.AddCache(Da, "a", new ReadEvent<object> { Value = 5 });
-        DaCacheManager.AddCache(Da, "b", new ReadEvent<object> { Value = "x" });
-        Assert.Equal(("5", "\"x\""), (app.SerializeValue(client, "a", Da), app.SerializeValue(client, "b", Da)));
+        DaCacheManager.AddCache(Da, "b", new ReadEvent<object> { Value = "say \"x\" \\" });
+        Assert.Equal(("5", "say \"x\" \\"), (app.SerializeValue(client, "a", Da), (string)JToken.Parse(app.SerializeValue(client, "b", Da))));
         var hda = new HDaClient(new Uri(Da));
-        hda.DataTypeDictionaryByUrl[Da] = new Dictionary<string, string> { ["a"] = "Boolean" };
+        hda.DataTypeDictionaryByUrl[Da] = new Dictionary<string, string> { ["a"] = "Boolean", ["b"] = "String" };
         HDaCacheManager.AddCache(Da, "a", new ReadEvent<object> { Value = true });
-        Assert.Equal("true", new HDaClientApp().SerializeValue(hda, "a", Da));
+        HDaCacheManager.AddCache(Da, "b", new ReadEvent<object> { Value = "say \"x\"" });
+        Assert.Equal(("true", "say \"x\""), (new HDaClientApp().SerializeValue(hda, "a", Da), (string)JToken.Parse(new HDaClientApp().SerializeValue(hda, "b", Da))));
     }
 
     [Fact]

@@ -181,14 +181,20 @@ public class ServerTests
         var control = new WebSocketServer("ws://127.0.0.1:17321");
         control.AddWebSocketService<ControlServer>("/");
         control.Start();
-        new SP_Client().Run("ws://127.0.0.1:17321/");
+        // as Main does in client mode: Run keeps the helper going
+        var helper = new Thread(() => new SP_Client().Run("ws://127.0.0.1:17321/")) { IsBackground = true };
+        helper.Start();
         for (int i = 0; i < 50 && control.WebSocketServices["/"].Sessions.Count == 0; i++)
         {
             Thread.Sleep(100);
         }
-        control.WebSocketServices["/"].Sessions.Broadcast(Cmd("READ", new { }, "t9"));
+        control.WebSocketServices["/"].Sessions.Broadcast(Cmd("CREATE", new { }));
         Assert.True(ControlServer.Replies.TryTake(out string reply, 5000));
+        Assert.Equal("{\"error\":\"Cannot perform runtime binding on a null reference\"}", reply);
+        control.WebSocketServices["/"].Sessions.Broadcast(Cmd("READ", new { }, "t9"));
+        Assert.True(ControlServer.Replies.TryTake(out reply, 5000));
         Assert.Equal("{\"error\":\"No such Task t9\"}", reply);
+        Assert.True(helper.IsAlive);
         control.Stop();
     }
 }

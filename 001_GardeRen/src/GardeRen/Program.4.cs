@@ -21,7 +21,7 @@ namespace GardeRen
         {
             string type = client.DataTypeDictionaryByUrl[url][name];
             string val = DaCacheManager.GetCacheValue(url, name);
-            var serializedObject = "\"" + val + "\"";
+            var serializedObject = JsonConvert.ToString(val);
 
             switch (type)
             {
@@ -784,10 +784,10 @@ namespace GardeRen
 
             foreach (var i in results)
             {
-                JObject res1 = new JObject();
-                JObject res4 = new JObject();
                 for (var j = 0; j < i.DiscoveryUrls.Count; j++)
                 {
+                    JObject res1 = new JObject();
+                    JObject res4 = new JObject();
                     res4["DiscoveryUrls"] = i.DiscoveryUrls[j];
                     res1["ApplicationUri"] = i.ApplicationUri;
                     res1["ApplicationType"] = i.ApplicationType.ToString();

@@ -265,9 +265,7 @@ namespace GardeRen
                 return;
             }
 
-            // SP_Client.Run 在第一个 await 处就返回，所以这里让进程一直活着
             new SP_Client().Run(args[0]);
-            System.Threading.Thread.Sleep(System.Threading.Timeout.Infinite);
         }
     }
 }

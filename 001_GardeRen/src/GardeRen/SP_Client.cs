@@ -111,6 +111,7 @@ namespace GardeRen
                 {
                     // A new ClientWebSocket is made on each try because one instance can connect
                     // only once.
+                    webSocket?.Dispose();
                     webSocket = new ClientWebSocket();
                     Console.WriteLine("Connect to Websocket Server:" + server_url);
                     await webSocket.ConnectAsync(new Uri(server_url), CancellationToken.None);
@@ -123,7 +124,7 @@ namespace GardeRen
                 }
             }
         }
-        async void ThreadMethodAsync()
+        async Task ThreadMethodAsync()
         {
             await WebsocketConnect(server_url);
             // One DaClientApp is kept across reconnects.
@@ -140,7 +141,16 @@ namespace GardeRen
                 var message = await WebsocketReceive(webSocket);
                 if (message.Length>0)
                 {
-                    string response = app.HandleCommand(message);
+                    string response;
+                    try
+                    {
+                        response = app.HandleCommand(message);
+                    }
+                    catch (Exception e)
+                    {
+                        // A bad command gets its error back; the worker keeps running.
+                        response = JsonConvert.SerializeObject(new { error = e.Message });
+                    }
                     await WebsocketSend(webSocket, response);
                 }
             }
@@ -151,7 +161,7 @@ namespace GardeRen
         public void Run(string server_url)
         {
             this.server_url = server_url;
-            Thread threadObj = new Thread(new ThreadStart(ThreadMethodAsync));
+            Thread threadObj = new Thread(new ThreadStart(() => ThreadMethodAsync().Wait()));
             threadObj.Start();
             threadObj.Join();
         }
