@@ -19,10 +19,9 @@ namespace Syrizo.RPC.Api
             var value = args[name];
             // JSON arrays are converted only when an array type is requested; otherwise a direct
             // cast applies and throws on type mismatch.
-            if (typeof(TValue).IsArray && value is JArray)
+            if (typeof(TValue).IsArray && value is JArray arrayValue)
             {
-                var arrarValue = value as JArray;
-                return arrarValue.ToObject<TValue>();
+                return arrayValue.ToObject<TValue>();
             }
             return (TValue)value;
         }

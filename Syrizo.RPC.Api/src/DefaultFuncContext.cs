@@ -14,10 +14,9 @@ namespace Syrizo.RPC.Api
             var value = properties[name];
             // A JArray becomes a typed array only for array targets; any other mismatch fails at
             // the cast.
-            if (typeof(TValue).IsArray && value is JArray)
+            if (typeof(TValue).IsArray && value is JArray arrayValue)
             {
-                var arrarValue = value as JArray;
-                return arrarValue.ToObject<TValue>();
+                return arrayValue.ToObject<TValue>();
             }
             return (TValue)value;
         }

@@ -292,11 +292,7 @@ namespace GardeRen
 
             client.ConnectIfNot();
 
-            var result1 = client.GetServerInfo();
-
-            JObject result2 = JObject.FromObject(result1);
-
-            res["result"] = result2;
+            res["result"] = JObject.FromObject(client.GetServerInfo());
 
             DaCacheManager.AddCacheClient(url_txt, client);
 

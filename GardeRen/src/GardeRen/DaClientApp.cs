@@ -50,10 +50,8 @@ namespace GardeRen
             item_tree_cache = new Dictionary<string, string>();
             monitorClientDic = new Dictionary<string, DaClient>();
 
-            string temp = string.Format("enable_key={0}\nenable_server_time={1}\nenable_source_time={2}\nenable_quality={3}\nenable_type={4}\nenable_local_time={5}\nenable_report_bad={6}\n",
+            Console.WriteLine("enable_key={0}\nenable_server_time={1}\nenable_source_time={2}\nenable_quality={3}\nenable_type={4}\nenable_local_time={5}\nenable_report_bad={6}\n",
                 report.enable_key, report.enable_server_time, report.enable_source_time, report.enable_quality, report.enable_type, report.enable_local_time, report.enable_report_bad);
-
-            Console.WriteLine(temp);
         }
 
 
@@ -194,7 +192,7 @@ namespace GardeRen
             }
             catch (Exception e)
             {
-                Console.WriteLine(name + e.Message.ToString());
+                Console.WriteLine(name + e.Message);
             }
 
         }
@@ -223,7 +221,7 @@ namespace GardeRen
                 }
                 catch (Exception e)
                 {
-                    Console.WriteLine("EXP" + e.Message.ToString());
+                    Console.WriteLine("EXP" + e.Message);
                 }
             }
         }

@@ -247,11 +247,7 @@ namespace GardeRen
 
             client.ConnectIfNot();
 
-            var result1 = client.GetServerInfo();
-
-            JObject result2 = JObject.FromObject(result1);
-
-            res["result"] = result2;
+            res["result"] = JObject.FromObject(client.GetServerInfo());
 
             HDaCacheManager.AddCacheClient(url_txt, client);
 
@@ -634,8 +630,6 @@ namespace GardeRen
 
             client.ConnectIfNot();
 
-            var result = new Hashtable();
-
             int n = cmd.dataItems.items.Count;
             for (int i = 0; i < n; i++)
             {
@@ -648,14 +642,10 @@ namespace GardeRen
 
                 Console.WriteLine("read init ret {0}", res3.Item1);
 
-                result[item_name] = res3.Item3;
-
                 HDaCacheManager.AddCache(url_txt, items_name, client.HDaReadVQT(item_name));
             }
 
             HDaCacheManager.AddCacheClient(url_txt, client);
-
-            var jsonStr = JsonConvert.SerializeObject(result);
 
             return "";
         }

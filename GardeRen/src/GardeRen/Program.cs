@@ -52,7 +52,7 @@ namespace GardeRen
 
             foreach (DataRow dr_dt in dt.Rows)
             {
-                Console.WriteLine(string.Format("{0} {1} {2}", dr_dt["TimeStamp"].ToString(), dr_dt["Value"].ToString(), dr_dt["Quality"].ToString()));
+                Console.WriteLine("{0} {1} {2}", dr_dt["TimeStamp"], dr_dt["Value"], dr_dt["Quality"]);
             }
 
             client.Disconnect();
