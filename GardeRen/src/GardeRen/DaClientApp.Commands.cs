@@ -321,12 +321,12 @@ namespace GardeRen
 
             client.ConnectIfNot();
 
-            var result1 = client.GetOpcFolder("");
+            var folder = client.GetOpcFolder("");
 
             // 获取树叶
             List<String> results = new List<String>();
 
-            get_tree_leaf(result1, ref results);
+            get_tree_leaf(folder, ref results);
 
             // 读取 树叶的 value、type、quality
             List<OpcReadNode1> nodes = new List<OpcReadNode1>();
@@ -347,24 +347,24 @@ namespace GardeRen
                 nodes.Add(tmp);
             }
 
-            JObject res1 = new JObject();
-            JArray res2 = new JArray();
+            JObject result_json = new JObject();
+            JArray nodes_json = new JArray();
 
             foreach (var i in nodes)
             {
-                JObject res4 = new JObject();
+                JObject node_json = new JObject();
 
-                res4["name"] = i.name;
+                node_json["name"] = i.name;
 
-                res4["value"] = i.value;
-                res4["quality"] = i.quality;
-                res4["timestamp"] = i.timestamp;
-                res4["type"] = i.type;
-                res2.Add(res4);
+                node_json["value"] = i.value;
+                node_json["quality"] = i.quality;
+                node_json["timestamp"] = i.timestamp;
+                node_json["type"] = i.type;
+                nodes_json.Add(node_json);
             }
-            res1["nodes"] = res2;
+            result_json["nodes"] = nodes_json;
 
-            res["result"] = res1;
+            res["result"] = result_json;
 
             DaCacheManager.AddCacheClient(url_txt, client);
 
@@ -438,15 +438,15 @@ namespace GardeRen
             var root = client.GetServerNamespace();
 
             client.ClearCacheClient();
-            var root3 = client.GetOpcTag("", true);
+            var branch_tags = client.GetOpcTag("", true);
 
             client.ClearCacheClient();
-            var root1 = client.GetOpcFolder("", true);
+            var branches = client.GetOpcFolder("", true);
 
             client.ClearCacheClient();
-            var root2 = client.GetOpcFolder("", false);
+            var leaves = client.GetOpcFolder("", false);
 
-            foreach (var i in root3)
+            foreach (var i in branch_tags)
             {
                 var node = i;
                 string item = root.GetQualifiedName(ref node).ToString();
@@ -458,13 +458,13 @@ namespace GardeRen
                     item = '\\' + item;
                 }
 
-                root2.Add(item);
+                leaves.Add(item);
             }
 
-            JObject res1 = new JObject();
-            JArray res2 = new JArray();
+            JObject result_json = new JObject();
+            JArray nodes_json = new JArray();
 
-            foreach (var i in root1)
+            foreach (var i in branches)
             {
                 var node = i;
                 string item = root.GetQualifiedName(ref node).ToString();
@@ -476,29 +476,29 @@ namespace GardeRen
                     item = '\\' + item;
                 }
 
-                if (root2.IndexOf(item) < 0)
+                if (leaves.IndexOf(item) < 0)
                 {
-                    JObject res4 = new JObject();
+                    JObject node_json = new JObject();
 
-                    res4["value"] = item;
-                    res4["leaf"] = false;
-                    res4["type"] = "";
-                    res2.Add(res4);
+                    node_json["value"] = item;
+                    node_json["leaf"] = false;
+                    node_json["type"] = "";
+                    nodes_json.Add(node_json);
                 }
             }
 
-            foreach (var i in root2)
+            foreach (var i in leaves)
             {
-                JObject res4 = new JObject();
+                JObject node_json = new JObject();
 
-                res4["value"] = i;
-                res4["leaf"] = true;
-                res4["type"] = "";
-                res2.Add(res4);
+                node_json["value"] = i;
+                node_json["leaf"] = true;
+                node_json["type"] = "";
+                nodes_json.Add(node_json);
             }
-            res1["nodes"] = res2;
+            result_json["nodes"] = nodes_json;
 
-            res["result"] = res1;
+            res["result"] = result_json;
             res["error"] = "";
 
             DaCacheManager.AddCacheClient(url_txt, client);
@@ -632,12 +632,12 @@ namespace GardeRen
 
             int n = cmd.dataItems.items.Count;
 
-            JObject res1 = new JObject();
-            JArray res2 = new JArray();
+            JObject result_json = new JObject();
+            JArray nodes_json = new JArray();
 
             for (int i = 0; i < n;i++)
             {
-                JObject res4 = new JObject();
+                JObject node_json = new JObject();
 
                 string item_name = cmd.dataItems.items[i];
                 var val = DaCacheManager.GetCache(url_txt, item_name);
@@ -657,18 +657,18 @@ namespace GardeRen
                     }
                 }
 
-                res4["name"] = item_name;
+                node_json["name"] = item_name;
 
-                res4["value"] = val.Value;
-                res4["quality"] = val.Quality.ToString();
-                res4["timestamp"] = val.Timestamp.ToString("yyyy/MM/dd HH:mm:ss.fff");
-                res4["type"] = val.type;
+                node_json["value"] = val.Value;
+                node_json["quality"] = val.Quality.ToString();
+                node_json["timestamp"] = val.Timestamp.ToString("yyyy/MM/dd HH:mm:ss.fff");
+                node_json["type"] = val.type;
 
-                res2.Add(res4);
+                nodes_json.Add(node_json);
             }
-            res1["nodes"] = res2;
+            result_json["nodes"] = nodes_json;
 
-            res["result"] = res1;
+            res["result"] = result_json;
             res["error"] = "";
 
             DaCacheManager.AddCacheClient(url_txt, client);
@@ -776,27 +776,27 @@ namespace GardeRen
 
             List<DaDicover.ServerInfo> results = dicoverer.FindServers();
 
-            JArray res2 = new JArray();
+            JArray results_json = new JArray();
 
             foreach (var i in results)
             {
                 for (var j = 0; j < i.DiscoveryUrls.Count; j++)
                 {
-                    JObject res1 = new JObject();
-                    JObject res4 = new JObject();
-                    res4["DiscoveryUrls"] = i.DiscoveryUrls[j];
-                    res1["ApplicationUri"] = i.ApplicationUri;
-                    res1["ApplicationType"] = i.ApplicationType.ToString();
+                    JObject server_json = new JObject();
+                    JObject urls_json = new JObject();
+                    urls_json["DiscoveryUrls"] = i.DiscoveryUrls[j];
+                    server_json["ApplicationUri"] = i.ApplicationUri;
+                    server_json["ApplicationType"] = i.ApplicationType.ToString();
                     List<string> policyUris = new List<string>();
                     for(var k = 0;k< i.SecurityPolicyUris.Count;k++)
                         policyUris.Add(i.SecurityPolicyUris[k]);
-                    res1["SecurityPolicyUris"] = JArray.FromObject(policyUris);
-                    res1["DiscoveryUrls"] = res4;
-                    res2.Add(res1);
+                    server_json["SecurityPolicyUris"] = JArray.FromObject(policyUris);
+                    server_json["DiscoveryUrls"] = urls_json;
+                    results_json.Add(server_json);
                 }
             }
 
-            res["results"] = res2;
+            res["results"] = results_json;
             res["error"] = "";
 
             return res.ToString(Formatting.None);
