@@ -3,7 +3,6 @@ using Obrimex.Opc.Da;
 using Obrimex.Opc.Hda;
 using Newtonsoft.Json.Linq;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Net.Sockets;
 using Newtonsoft.Json;
